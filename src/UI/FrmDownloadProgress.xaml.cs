@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace MenuOrderAdmin.UI {
+    public partial class FrmDownloadProgress : Window {
+
+        public FrmDownloadProgress() {
+            InitializeComponent();
+        }
+    }
+}
