@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using MenuOrderAdmin;
 
 namespace MenuOrderAdmin.Tests
@@ -16,6 +18,15 @@ namespace MenuOrderAdmin.Tests
 		public static string WorkbookFile
 		{
 			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Week.xlsx"); }
+		}
+
+		public static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public static string Layout(string p_DateFrom)
