@@ -35,6 +35,7 @@ namespace MenuOrderAdmin.Tests
 		public void Dispose()
 		{
 			m_Server.Dispose();
+			Directory.Delete(m_DataFolder, true);
 		}
 
 		private MenuOrderWebService Service(string p_Password)
