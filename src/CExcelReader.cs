@@ -262,11 +262,12 @@ namespace MenuOrderAdmin
 
                 // Prüfen, ob die Kalenderwoche schon abgelaufen ist (d.h. die letzte Kalenderwoche ist die aktuelle...)
                 System.Globalization.CultureInfo ciCurr = System.Globalization.CultureInfo.CurrentCulture;
-                // The week number and year are combined into one number so that weeks in different
-                // years can be compared. For example, week 23 of 2024 gives 23 + 2024 * 52.
-                int weekNumStart = ciCurr.Calendar.GetWeekOfYear(m_WeekStart, ciCurr.DateTimeFormat.CalendarWeekRule, ciCurr.DateTimeFormat.FirstDayOfWeek) + (m_WeekStart.Year * 52);
-                int weekNumNow = ciCurr.Calendar.GetWeekOfYear(DateTime.Now, ciCurr.DateTimeFormat.CalendarWeekRule, ciCurr.DateTimeFormat.FirstDayOfWeek) + (DateTime.Today.Year * 52);
-                if (weekNumStart < weekNumNow)
+                // Weeks are compared by their first day, so a week that runs over the turn of the
+                // year (week 53 or week 1) keeps its place between the years.
+                DayOfWeek firstDay = ciCurr.DateTimeFormat.FirstDayOfWeek;
+                DateTime weekFirstDayStart = m_WeekStart.AddDays(-(((int)m_WeekStart.DayOfWeek - (int)firstDay + 7) % 7));
+                DateTime weekFirstDayNow = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek - (int)firstDay + 7) % 7));
+                if (weekFirstDayStart < weekFirstDayNow)
                     throw new Exception("Bitte Datum prüfen! Speiseplan für die Vergangenheit kann nicht hochgeladen werden.");
 
                 DateTime curDate = m_WeekStart;
