@@ -107,7 +107,8 @@ namespace Updater
 			if (m_Client.Proxy != null)
 				m_Client.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
-			string		l_Result = "";
+			// null bis eine Antwort oder ein Fehler kam; auch eine leere Antwort beendet die Schleife
+			string		l_Result = null;
 			
 			do
 			{
@@ -135,7 +136,7 @@ namespace Updater
 						}
 					}
 				}
-			} while (l_Result == "");
+			} while (l_Result == null);
 			
 			return l_Result;
 		}
