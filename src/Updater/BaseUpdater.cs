@@ -177,7 +177,9 @@ namespace Updater
 					}
 					catch (Exception)
 					{
-						l_Result = MessageBox.Show("Updater konnte nicht gestartet werden!", "Update fehlgeschlagen", MessageBoxButton.OKCancel, MessageBoxImage.Stop);
+						// OK versucht den Start erneut, nur Abbrechen beendet die Schleife ohne Update
+						if (MessageBox.Show("Updater konnte nicht gestartet werden!\n\nErneut versuchen?", "Update fehlgeschlagen", MessageBoxButton.OKCancel, MessageBoxImage.Stop) == MessageBoxResult.Cancel)
+							l_Result = MessageBoxResult.Cancel;
 					}
 
 				}
