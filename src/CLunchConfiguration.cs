@@ -82,24 +82,35 @@ namespace MenuOrderAdmin
 			p_Config.DBPass = Encryption.EncryptString(p_Config.DBPass, "CONFIG_KEY_PLACEHOLDER");
 			p_Config.WebServicePassword = Encryption.EncryptString(p_Config.WebServicePassword, "CONFIG_KEY_PLACEHOLDER");
 
-			XmlSerializer xSerializer = new XmlSerializer(p_Config.GetType());
-			var xWr = File.CreateText(p_File);
-			xSerializer.Serialize(xWr, p_Config);
-			xWr.Flush();
-			xWr.Close();
-
-			// Restored after writing so the running configuration keeps the plain passwords.
-			p_Config.DBPass = dbPassword;
-			p_Config.WebServicePassword = webServicePassword;
+			try
+			{
+				XmlSerializer xSerializer = new XmlSerializer(p_Config.GetType());
+				using (var xWr = File.CreateText(p_File))
+				{
+					xSerializer.Serialize(xWr, p_Config);
+					xWr.Flush();
+					xWr.Close();
+				}
+			}
+			finally
+			{
+				// Restored after writing, also when writing fails, so the running configuration keeps
+				// the plain passwords.
+				p_Config.DBPass = dbPassword;
+				p_Config.WebServicePassword = webServicePassword;
+			}
 		}
 
 		public static CLunchConfiguration Deserialize(string p_File)
 		{
 			XmlSerializer xSerializer = new XmlSerializer(typeof(CLunchConfiguration));
 
-			var xRd = File.OpenText(p_File);
-			CLunchConfiguration xRet = (CLunchConfiguration)xSerializer.Deserialize(xRd);
-			xRd.Close();
+			CLunchConfiguration xRet;
+			using (var xRd = File.OpenText(p_File))
+			{
+				xRet = (CLunchConfiguration)xSerializer.Deserialize(xRd);
+				xRd.Close();
+			}
 
 			// A value that does not decrypt is kept as read, so plain-text passwords in older
 			// files still load.
