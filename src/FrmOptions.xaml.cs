@@ -208,8 +208,9 @@ namespace MenuOrderAdmin
                 return;
             }
 
-            double test = 0;
-            bool bOk = Double.TryParse(((TextBox)sender).Text, out test);
+            // short wie in btnAdd_Click, damit keine Eingabe angenommen wird, die dort zu 0 würde
+            short test = 0;
+            bool bOk = short.TryParse(((TextBox)sender).Text, out test);
 
             if ((bOk) && (test >= 0)) {
                 m_sSortOrderOldValue = ((TextBox)sender).Text;
