@@ -390,50 +390,56 @@ namespace MenuOrderAdmin
                 return false;
             }
             
-            SqlCommand myCommand;
-
-            String strWhere = "FROM Lunch WHERE LunchDay >= @WeekStart AND LunchDay <= @WeekEnd";
-            
-            myCommand = new SqlCommand("", m_Connection);
-            // The week's old rows are deleted first, so uploading the same week again replaces its
-            // menu instead of adding duplicates.
-            myCommand.CommandText = "DELETE " + strWhere;
-            myCommand.Parameters.AddWithValue("@WeekStart", m_WeekStart.Date);
-            myCommand.Parameters.AddWithValue("@WeekEnd", m_WeekEnd.Date);
-            myCommand.ExecuteNonQuery();
-
-            SqlDataAdapter adapter = new SqlDataAdapter("SELECT * " + strWhere, m_Connection);
-            adapter.SelectCommand.Parameters.AddWithValue("@WeekStart", m_WeekStart.Date);
-            adapter.SelectCommand.Parameters.AddWithValue("@WeekEnd", m_WeekEnd.Date);
-            SqlCommandBuilder builder = new SqlCommandBuilder(adapter);
-
-            DataSet dataLunch = new DataSet();
-            // Only the schema is loaded, with no rows. Every row added below is therefore new, and
-            // the SqlCommandBuilder turns it into an INSERT.
-            adapter.FillSchema(dataLunch, SchemaType.Source, "Lunch");
-            DataTable tblDesLunch = dataLunch.Tables["Lunch"];
-
-            // Daten in die Tabelle der Datenbank kopieren
-
-            // tatsächl. Datentransfer
-            foreach (DataRow row in m_tblLunch.Rows)
+            try
             {
-                DataRow rowNew = tblDesLunch.NewRow();
-                rowNew["LunchDay"] = row["LunchDay"];
-                // Only the columns Menu1 and Menu2 are copied, so the import settings must include
-                // menus with exactly these Ids. Otherwise the column lookup throws.
-                rowNew["Menu1"] = row["Menu1"];
-                rowNew["Menu2"] = row["Menu2"];
-                tblDesLunch.Rows.Add(rowNew);
+                SqlCommand myCommand;
+
+                String strWhere = "FROM Lunch WHERE LunchDay >= @WeekStart AND LunchDay <= @WeekEnd";
+
+                myCommand = new SqlCommand("", m_Connection);
+                // The week's old rows are deleted first, so uploading the same week again replaces its
+                // menu instead of adding duplicates.
+                myCommand.CommandText = "DELETE " + strWhere;
+                myCommand.Parameters.AddWithValue("@WeekStart", m_WeekStart.Date);
+                myCommand.Parameters.AddWithValue("@WeekEnd", m_WeekEnd.Date);
+                myCommand.ExecuteNonQuery();
+
+                SqlDataAdapter adapter = new SqlDataAdapter("SELECT * " + strWhere, m_Connection);
+                adapter.SelectCommand.Parameters.AddWithValue("@WeekStart", m_WeekStart.Date);
+                adapter.SelectCommand.Parameters.AddWithValue("@WeekEnd", m_WeekEnd.Date);
+                SqlCommandBuilder builder = new SqlCommandBuilder(adapter);
+
+                DataSet dataLunch = new DataSet();
+                // Only the schema is loaded, with no rows. Every row added below is therefore new, and
+                // the SqlCommandBuilder turns it into an INSERT.
+                adapter.FillSchema(dataLunch, SchemaType.Source, "Lunch");
+                DataTable tblDesLunch = dataLunch.Tables["Lunch"];
+
+                // Daten in die Tabelle der Datenbank kopieren
+
+                // tatsächl. Datentransfer
+                foreach (DataRow row in m_tblLunch.Rows)
+                {
+                    DataRow rowNew = tblDesLunch.NewRow();
+                    rowNew["LunchDay"] = row["LunchDay"];
+                    // Only the columns Menu1 and Menu2 are copied, so the import settings must include
+                    // menus with exactly these Ids. Otherwise the column lookup throws.
+                    rowNew["Menu1"] = row["Menu1"];
+                    rowNew["Menu2"] = row["Menu2"];
+                    tblDesLunch.Rows.Add(rowNew);
+                }
+
+                // schreiben in Datenbank
+                int rows = adapter.Update(tblDesLunch);
+                // The count reported is the number of rows inserted for the week.
+                LogMessage(String.Format("{0} Datensätze geschrieben", rows));
+                return true;
             }
-
-            // schreiben in Datenbank
-            int rows = adapter.Update(tblDesLunch);
-            // The count reported is the number of rows inserted for the week.
-            LogMessage(String.Format("{0} Datensätze geschrieben", rows));
-
-            m_Connection.Close();
-            return true;
+            finally
+            {
+                // Closed also when a statement fails, so the connection does not stay open.
+                m_Connection.Close();
+            }
         }
 
         public void UploadToWebService()
