@@ -133,30 +133,29 @@ namespace MenuOrderAdmin.Business
 			LunchSvcConfig retConf = new LunchSvcConfig();
 			try
 			{
-				// Despite the variable names, the reply is parsed as XML.
 				byte[] result = webClient.DownloadData(getURL("GetConfig"));
 				string resultStr = Encoding.GetEncoding("iso-8859-1").GetString(result);
-				XElement jsonRoot = XElement.Parse(resultStr);
-				var jEl = jsonRoot.Element("OrderMail");
-				if (jEl != null)
+				XElement xmlRoot = XElement.Parse(resultStr);
+				var xmlEl = xmlRoot.Element("OrderMail");
+				if (xmlEl != null)
 				{
-					retConf.OrderMail = jEl.Value;
+					retConf.OrderMail = xmlEl.Value;
 				}
-				jEl = jsonRoot.Element("OrderHourFrom");
-				if (jEl != null)
+				xmlEl = xmlRoot.Element("OrderHourFrom");
+				if (xmlEl != null)
 				{
 					int orderHourFrom;
 					// Unreadable hours fall back to 14 (from) and 10 (to); missing elements leave
 					// 0.
-					if (!int.TryParse(jEl.Value, out orderHourFrom))
+					if (!int.TryParse(xmlEl.Value, out orderHourFrom))
 						orderHourFrom = 14;
 					retConf.OrderHourFrom = orderHourFrom;
 				}
-				jEl = jsonRoot.Element("OrderHourTo");
-				if (jEl != null)
+				xmlEl = xmlRoot.Element("OrderHourTo");
+				if (xmlEl != null)
 				{
 					int orderHourTo;
-					if (!int.TryParse(jEl.Value, out orderHourTo))
+					if (!int.TryParse(xmlEl.Value, out orderHourTo))
 						orderHourTo = 10;
 					retConf.OrderHourTo = orderHourTo;
 				}
