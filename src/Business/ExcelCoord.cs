@@ -46,7 +46,7 @@ namespace MenuOrderAdmin.Business
             }
             strY = p_Pos.Substring(i, p_Pos.Length - i);
 
-            x = (int)TranslateColumnNameToIndex(strX);
+            x = TranslateColumnNameToIndex(strX);
             // If the row text does not parse, y becomes 0.
             int.TryParse(strY, out y);
         }
@@ -88,7 +88,7 @@ namespace MenuOrderAdmin.Business
                 // dividend becomes 1, which then gives "A", so the result is "AB".
                 int modulo = (dividend - 1) % 26;
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
 
             return columnName;
