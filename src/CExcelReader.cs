@@ -198,19 +198,19 @@ namespace MenuOrderAdmin
                 OpenFile(fileName);
 
                 var datePos = ImportSettings.DateFromPos.GetExcelPos();
-                Excel.Range range2 = (Excel.Range)m_WorkSheet.get_Range(datePos, Type.Missing);
-                if (range2.Value2 == null)
+                Excel.Range dateRange = m_WorkSheet.get_Range(datePos, Type.Missing);
+                if (dateRange.Value2 == null)
                     throw new Exception("Datum-von-Feld an Stelle " + ImportSettings.DateFromPos.GetExcelPos() + " in Excel leer!");
                 // If the cell's number format contains d, m and y, Value2 holds an Excel day
                 // serial number. Any other format is treated as text that contains the date.
-                String format = range2.NumberFormat.ToString();
+                String format = dateRange.NumberFormat.ToString();
                 String DateFromExcel;
 
                 // Datum unformatiert
                 if ((format == "m/d/yyyy") || (format == "dd/mm/yy;@") ||
                     ((format.Contains('d')) && (format.Contains('m')) && (format.Contains('y'))))
                 {
-                    String strFromDate = range2.Value2.ToString();
+                    String strFromDate = dateRange.Value2.ToString();
                     int dt = 0;
                     // A value with a fractional part does not parse, so dt stays 0 and the date
                     // becomes 31.12.1899, a Sunday, which the Monday check below rejects.
@@ -229,7 +229,7 @@ namespace MenuOrderAdmin
                 {
                     // The text must hold at least DateFromOffset plus 10 characters; otherwise
                     // Substring throws and the finally block still shuts Excel down.
-                    String strFromDate = range2.Value2.ToString().Trim().Substring(ImportSettings.DateFromOffset, 10);
+                    String strFromDate = dateRange.Value2.ToString().Trim().Substring(ImportSettings.DateFromOffset, 10);
                     DateFromExcel = strFromDate.Substring(0, 6);
 
                     // Jahr
