@@ -451,7 +451,7 @@ namespace MenuOrderAdmin
            
             LogMessage("Aktualisiere WebService...");
 
-            bool succeeded = false;
+            bool failed = false;
 
             foreach (DataRow row in m_tblLunch.Rows)
             {
@@ -472,12 +472,12 @@ namespace MenuOrderAdmin
                         tl = tlTmp;
                     if (!webService.AddMenu(date, pos++, menu.Name, menu.Id, row[menu.Id].ToString(), tl))
                     {
-                        succeeded = true;
+                        failed = true;
                         LogMessage("Fehler beim Uploaden des Speiseplans. Serverantwort: " + webService.LastError);
                     }
                 }
             }
-            if (!succeeded)
+            if (!failed)
                 LogMessage("WebService erfolgreich aktualisiert.");
         }
 
