@@ -265,9 +265,8 @@ namespace MenuOrderAdmin
                 // Weeks are compared by their first day, so a week that runs over the turn of the
                 // year (week 53 or week 1) keeps its place between the years.
                 DayOfWeek firstDay = ciCurr.DateTimeFormat.FirstDayOfWeek;
-                DateTime weekFirstDayStart = m_WeekStart.AddDays(-(((int)m_WeekStart.DayOfWeek - (int)firstDay + 7) % 7));
-                DateTime weekFirstDayNow = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek - (int)firstDay + 7) % 7));
-                if (weekFirstDayStart < weekFirstDayNow)
+                Func<DateTime, DateTime> weekFirstDay = d => d.AddDays(-(((int)d.DayOfWeek - (int)firstDay + 7) % 7));
+                if (weekFirstDay(m_WeekStart) < weekFirstDay(DateTime.Today))
                     throw new Exception("Bitte Datum prüfen! Speiseplan für die Vergangenheit kann nicht hochgeladen werden.");
 
                 DateTime curDate = m_WeekStart;
